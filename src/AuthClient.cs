@@ -347,8 +347,8 @@ internal sealed class AuthClient : IDisposable {
                 if (value is string && ((string)value).Length == 0) return Unavailable();
                 if (asObject && !(value is Dictionary<string, object>)) return Unavailable();
             }
-            // Every matched status other than "ok" and "verify" maps to Wait, including "sent".
-            AuthResult result = new AuthResult { Kind = status == "ok" ? AuthKind.Ok : status == "verify" ? AuthKind.Verify : AuthKind.Wait };
+            // Every matched status other than "ok" and "verify" maps to Sent, including "sent".
+            AuthResult result = new AuthResult { Kind = status == "ok" ? AuthKind.Ok : status == "verify" ? AuthKind.Verify : AuthKind.Sent };
             result.Wait = Number(data, "wait");
             result.Session = Text(data, "session");
             result.DeviceToken = Text(data, "device_token");

@@ -262,7 +262,7 @@ namespace DaldaRia
             Ui.Middle(g, mode == PlayMode.Launching ? "Abrindo" : "Jogar", Ui.Display(22.0f), ink, 20, middle);
 
             int right = Width - 20;
-            string state = mode == PlayMode.Pulling ? "aguarde"
+            string state = mode == PlayMode.Waiting ? "aguarde"
                 : mode == PlayMode.Unavailable ? "indisponível"
                 : mode == PlayMode.Ready && chosen ? "tudo pronto" : "";
             if (state.Length > 0)

@@ -31,8 +31,8 @@ namespace DaldaRia
         public static readonly Look Male = Look.Starting("m");
         public static readonly Look Female = Look.Starting("f");
 
-        private readonly CharacterCard male = new CharacterCard(CardKind.Choice, PreviewSize, Zoom);
-        private readonly CharacterCard female = new CharacterCard(CardKind.Choice, PreviewSize, Zoom);
+        private readonly CharacterCard male = new CharacterCard(CardKind.Character, PreviewSize, Zoom);
+        private readonly CharacterCard female = new CharacterCard(CardKind.Character, PreviewSize, Zoom);
         private readonly TextField name;
         private readonly AccentButton create = new AccentButton("Criar personagem");
         private readonly LinkButton cancel = new LinkButton("Cancelar");

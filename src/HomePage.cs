@@ -100,6 +100,7 @@ namespace DaldaRia
         Login = 23,
         Key = 24,
         Clock = 25,
+        Battery = 26,
     }
 
     internal enum LoadState
@@ -108,6 +109,7 @@ namespace DaldaRia
         Ready = 1,
         Failed = 2,
         Empty = 3,
+        Stale = 4,
     }
 
     internal enum MenuAction

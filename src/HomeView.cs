@@ -80,7 +80,7 @@ namespace DaldaRia {
         public event Action<string> OpenSheet = delegate { };
 
         private CharacterCard AddCard() {
-            CharacterCard it = new CharacterCard(CardKind.Character, CardSize, Zoom) { BackColor = BackColor, Visible = false };
+            CharacterCard it = new CharacterCard(CardKind.Choice, CardSize, Zoom) { BackColor = BackColor, Visible = false };
             // A new card copies the first card's tab-stop state, so cards added later match the
             // existing ones. The first card ever made is a tab stop.
             it.TabStop = it.SheetButton.TabStop = cards.Count == 0 || cards[0].TabStop;

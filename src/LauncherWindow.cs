@@ -78,7 +78,7 @@ namespace DaldaRia
 
         const int ProgressRight = 596;
 
-        public LauncherWindow() : this(new AuthClient("https://conta.jogo.example"), new AccountStore(AccountStore.DefaultFolder), false, true) { }
+        public LauncherWindow() : this(new AuthClient(LauncherSettings.AuthUrl), new AccountStore(AccountStore.DefaultFolder), false, true) { }
 
         public LauncherWindow(AuthClient client, AccountStore store, bool offline, bool ownsClient)
         {
@@ -131,7 +131,7 @@ namespace DaldaRia
             BackColor = Ui.Background;
             ForeColor = Ui.Text;
             Font = Ui.Sans(13f);
-            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
             foreach (var control in new Control[] { status, site, accountButton, vip, menu, minimize, close, portalView, account, changelog, myAccount, sheet, verification, splash, confirm })
                 control.BackColor = Ui.Background;
@@ -216,7 +216,7 @@ namespace DaldaRia
 
             steps.SelfUpdate = delegate
             {
-                return SelfUpdate.Check("https://cdn.jogo.example/channels/stable.json", Phase, cancellation.Token, installation != null);
+                return SelfUpdate.Check(LauncherSettings.ManifestUrl, Phase, cancellation.Token, installation != null);
             };
             steps.Recheck = RecheckFiles;
             steps.Sync = SyncFiles;
@@ -823,9 +823,15 @@ namespace DaldaRia
         {
             // The previous synchronizer is disposed before a new one replaces it.
             if (installation != null) { installation.Dispose(); installation = null; }
-            string channel = "https://cdn.jogo.example/channels/stable.json";
+            string channel = LauncherSettings.ManifestUrl;
             installation = new Synchronizer(ClientSessions.Root, channel, false);
-            installation.Phase = Phase;
+            // Phase touches controls and is raised from pool threads after awaits, so it is
+            // posted to the UI thread as the progress reports are.
+            installation.Phase = (index, name) =>
+            {
+                if (!IsDisposed && IsHandleCreated)
+                    BeginInvoke(new Action(delegate { Phase(index, name); }));
+            };
             // Reports are posted to the UI thread. A report that arrives after steps.UpdateRunning
             // turns false is dropped, so it cannot overwrite the footer for the ready or error
             // state.
@@ -850,7 +856,7 @@ namespace DaldaRia
         // run while a game holds the files open (RF Launcher v2.0 2-20 / 15-02).
         async Task<PeekResult> LookInstalled()
         {
-            PeekResult peek = await ClientSessions.Look("https://cdn.jogo.example/channels/stable.json", false, cancellation.Token);
+            PeekResult peek = await ClientSessions.Look(LauncherSettings.ManifestUrl, false, cancellation.Token);
             // Adopts the installed release only when the peek says it is current and it differs,
             // so a launch uses its asset id.
             if (peek.Current && (installed == null || installed.release_id != peek.ReleaseId))
@@ -969,7 +975,7 @@ namespace DaldaRia
 
         Task<List<ChangelogEntry>> FetchChangelog()
         {
-            return ChangelogFeed.Load(ChangelogFeed.Address("https://cdn.jogo.example/channels/stable.json", false), cancellation.Token);
+            return ChangelogFeed.Load(ChangelogFeed.Address(LauncherSettings.ManifestUrl, false), cancellation.Token);
         }
 
         void OpenSite()
@@ -991,7 +997,7 @@ namespace DaldaRia
             finally { steps.EndLaunch(); }
             // A step outcome other than None means the update steps now own the footer, so it is
             // left alone.
-            if (IsDisposed || steps.Mode != StepOutcome.None) return;
+            if (IsDisposed || steps.Mode != 0) return;
             if (ClientSessions.UpdatePending) ShowWaiting();
             else ShowReady(installed);
             // When no game process was started, the window stays up.

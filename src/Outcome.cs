@@ -43,7 +43,7 @@ namespace DaldaRia {
             Info = info ?? "";
         }
 
-        public void Fail(string code, string message, string field, int wait, int? attemptsLeft) {
+        public void Fail(string code, string message, string field = "", int wait = 0, int? attemptsLeft = null) {
             Fail(code, message, field, wait, attemptsLeft, "");
         }
 

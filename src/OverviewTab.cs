@@ -332,7 +332,7 @@ namespace DaldaRia
             Ui.Fill(g, pill, 11, Ui.Mix(tone, Ui.Raised, 0.14f));
             // The pill is 22 px tall around EmailLine and the icon is 12 px, so both are centred
             // on the same line as the email.
-            Icons.Draw(g, good ? Icon.Check : Icon.WarningRound, new RectangleF(pill.X + 8, line - 6, 12, 12), tone);
+            Icons.Draw(g, good ? Icon.Check : Icon.Alert, new RectangleF(pill.X + 8, line - 6, 12, 12), tone);
             Ui.Middle(g, mark, MarkFont, tone, pill.X + 24, line);
         }
 

@@ -105,7 +105,7 @@ namespace DaldaRia {
     var entry = items[i];
     var on = (i == selected);
     // Fainted and Shiny are nullable, and null counts as false.
-    var dead = entry.Fainted == true, shiny = entry.Shiny == true;
+    bool dead = entry.Fainted == true, shiny = entry.Shiny == true;
     var fill = on ? Ui.Mix(Ui.Accent, Ui.Raised, 0.08f) : Ui.Raised;
     Ui.Fill(g, box, 10, fill);
     if (on) using (var p = Ui.Rounded(new RectangleF(box.X + 1, box.Y + 1, box.Width - 2, box.Height - 2), 9))

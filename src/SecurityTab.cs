@@ -511,7 +511,7 @@ namespace DaldaRia {
             var card = new Rectangle(SideLeft, FormTop, Width - SideLeft, 196);
             var playing = Security.MayBePlaying;
             // Only the third line's icon and colour follow MayBePlaying. The text stays the same.
-            PaintSide(g, card, "O QUE ACONTECE", new[] { Icon.Check, Icon.Logout, playing ? Icon.Warning : Icon.Battery, Icon.Mail },
+            PaintSide(g, card, "O QUE ACONTECE", new[] { Icon.Check, Icon.Logout, playing ? Icon.Alert : Icon.Battery, Icon.Mail },
                 new[] { Ui.Green, Ui.Control, playing ? Ui.Warning : Ui.Control, Ui.Control },
                 new[] { "Este computador continua conectado.", "Os outros computadores saem da conta.", "Personagens online saem do jogo.", "Você recebe um aviso no seu e-mail." }, "");
         }
