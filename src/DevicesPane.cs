@@ -148,7 +148,6 @@ namespace DaldaRia {
             selected = devices.Count == 0 ? -1 : 0;
             hot = -1;
             ScrollTo(0, false);
-            Describe();
             Invalidate();
         }
 
@@ -163,10 +162,6 @@ namespace DaldaRia {
             return -1;
         }
 
-        void Describe() {
-            AccessibleDescription = selected < 0 ? "" : Title(devices[selected]) + (devices[selected].This ? ", " + Mine : "");
-        }
-
         static string Title(DeviceInfo device) { return "Aprovado: " + Format.Created(device.ApprovedAt); }
 
         void Pick(int index) {
@@ -176,7 +171,6 @@ namespace DaldaRia {
             // Row already subtracts Offset, so a negative Y or a Bottom past Height is how far out of view it is.
             if (row.Y < 0) ScrollTo(Offset + row.Y - 4, true);
             else if (row.Bottom > Height) ScrollTo(Offset + row.Bottom - Height + 4, true);
-            Describe();
             Invalidate();
         }
 

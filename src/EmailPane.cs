@@ -146,10 +146,13 @@ namespace DaldaRia {
                 Ui.DrawLines(g, Ui.Lines(text, font, FormWidth).Take(2).ToList(), font, Ui.Body, 0, FormTop, 19);
             }
             PaintMessage(g, MessageArea, Security.Email);
-            var card = new Rectangle(SideLeft, FormTop, Width - SideLeft, 196);
+            // The final code renews this computer's session, so a game open with the account may drop.
+            var playing = Security.MayBePlaying;
+            // Three rows end at 126; the two-line note needs the card to reach 196.
+            var card = new Rectangle(SideLeft, FormTop, Width - SideLeft, playing ? 196 : 152);
             PaintSide(g, card, "COMO FUNCIONA", new[] { Icon.Mail, Icon.Mail, Icon.Check }, new[] { Ui.Control, Ui.Control, Ui.Green },
                 new[] { "Um código vai para o e-mail atual.", "Depois, outro código vai para o novo.", "Este computador continua conectado." },
-                Security.MayBePlaying ? SecurityFlow.OnlineNote : "");
+                playing ? SecurityFlow.OnlineNote : "");
         }
     }
 }
