@@ -97,11 +97,19 @@ namespace DaldaRia
 
         protected override void OnChangeUICues(UICuesEventArgs e) { Invalidate(); base.OnChangeUICues(e); }
 
+        // Mono sends no MouseLeave to a control that is hidden or disabled (a modal dialog
+        // disables the window) under the pointer, so its hover would stay lit once it shows again.
         protected override void OnEnabledChanged(EventArgs e)
         {
-            if (!Enabled) { Press(false); armed = Keys.None; }
+            if (!Enabled) { Hover = false; Press(false); armed = Keys.None; }
             Invalidate();
             base.OnEnabledChanged(e);
+        }
+
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            if (!Visible) { Hover = false; Press(false); }
+            base.OnVisibleChanged(e);
         }
     }
 }

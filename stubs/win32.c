@@ -30,10 +30,61 @@ uint32_t RegisterWindowMessage(const WCHAR *text) { return RegisterWindowMessage
 BOOL PostMessageW(void *window, uint32_t message, uintptr_t w, intptr_t l) { return 1; }
 BOOL PostMessage(void *window, uint32_t message, uintptr_t w, intptr_t l) { return 1; }
 
-/* Dragging: Mono's X11 windows are not Windows windows, so there is no native capture to give
- * up and no caption to press; nothing happens and both calls answer 0. */
+/* Dragging: Native.Drag presses the caption with WM_NCLBUTTONDOWN/HTCAPTION, and Windows then
+ * moves the window with the mouse until the button is let go. Under Mono a window handle is an
+ * X window, so the same happens here: its top-level window follows the pointer while button 1 is
+ * down. ReleaseCapture has nothing to give up, as only the pointer is polled. libX11 is opened at
+ * run time (Mono has loaded it already), so no X headers are needed to build this file. */
+#include <dlfcn.h>
+#include <unistd.h>
+#define WM_NCLBUTTONDOWN 0xA1
+#define HTCAPTION 2
+#define BUTTON1_MASK (1 << 8)
+typedef unsigned long XID;
+static int quiet(void *display, void *error) { return 0; }
 BOOL ReleaseCapture(void) { return 0; }
-intptr_t SendMessageW(void *window, uint32_t message, uintptr_t w, intptr_t l) { return 0; }
+intptr_t SendMessageW(void *window, uint32_t message, uintptr_t w, intptr_t l)
+{
+    void *x11 = message == WM_NCLBUTTONDOWN && w == HTCAPTION ? dlopen("libX11.so.6", RTLD_LAZY) : NULL;
+    if (!x11) return 0;
+    void *(*open)(const char *) = dlsym(x11, "XOpenDisplay");
+    int (*close)(void *) = dlsym(x11, "XCloseDisplay");
+    int (*tree)(void *, XID, XID *, XID *, XID **, unsigned *) = dlsym(x11, "XQueryTree");
+    int (*geometry)(void *, XID, XID *, int *, int *, unsigned *, unsigned *, unsigned *, unsigned *) = dlsym(x11, "XGetGeometry");
+    int (*pointer)(void *, XID, XID *, XID *, int *, int *, int *, int *, unsigned *) = dlsym(x11, "XQueryPointer");
+    int (*move)(void *, XID, int, int) = dlsym(x11, "XMoveWindow");
+    int (*flush)(void *) = dlsym(x11, "XFlush");
+    int (*release)(void *) = dlsym(x11, "XFree");
+    void *(*handler)(void *) = dlsym(x11, "XSetErrorHandler");
+    void *display = open && close && tree && geometry && pointer && move && flush && release && handler ? open(NULL) : NULL;
+    if (!display) return 0;
+    /* Xlib's own handler ends the process on a bad window; Mono's handler comes back at the end. */
+    void *previous = handler((void *)quiet);
+    /* The window to move is the ancestor whose parent is the root. */
+    XID top = (XID)window, root, parent, child, *children;
+    unsigned count, width, height, border, depth, mask;
+    int found;
+    while ((found = tree(display, top, &root, &parent, &children, &count)))
+    {
+        if (children) release(children);
+        if (parent == root) break;
+        top = parent;
+    }
+    int x, y, startX, startY, pointerX, pointerY, windowX, windowY;
+    if (found && geometry(display, top, &root, &x, &y, &width, &height, &border, &depth) &&
+        pointer(display, root, &root, &child, &startX, &startY, &windowX, &windowY, &mask))
+    {
+        while (pointer(display, root, &root, &child, &pointerX, &pointerY, &windowX, &windowY, &mask) && (mask & BUTTON1_MASK))
+        {
+            move(display, top, x + pointerX - startX, y + pointerY - startY);
+            flush(display);
+            usleep(10000);
+        }
+    }
+    close(display);
+    handler(previous);
+    return 0;
+}
 
 /* Animations read as on, as on a default Windows desktop; other queries fail. */
 #define SPI_GETCLIENTAREAANIMATION 0x1042
