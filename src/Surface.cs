@@ -98,10 +98,12 @@ namespace DaldaRia
         protected override void OnChangeUICues(UICuesEventArgs e) { Invalidate(); base.OnChangeUICues(e); }
 
         // Mono sends no MouseLeave to a control that is hidden or disabled (a modal dialog
-        // disables the window) under the pointer, so its hover would stay lit once it shows again.
+        // disables the window) under the pointer, so hover would stay lit once it shows again.
+        // On enabling, hover follows the pointer, since no MouseEnter comes for a pointer at rest.
         protected override void OnEnabledChanged(EventArgs e)
         {
-            if (!Enabled) { Hover = false; Press(false); armed = Keys.None; }
+            if (!Enabled) { Press(false); armed = Keys.None; }
+            Hover = Enabled && Visible && IsHandleCreated && ClientRectangle.Contains(PointToClient(MousePosition));
             Invalidate();
             base.OnEnabledChanged(e);
         }
