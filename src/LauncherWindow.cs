@@ -826,11 +826,11 @@ namespace DaldaRia
             string channel = LauncherSettings.ManifestUrl;
             installation = new Synchronizer(ClientSessions.Root, channel, false);
             // Phase touches controls and is raised from pool threads after awaits, so it is
-            // posted to the UI thread as the progress reports are.
+            // posted to the UI thread, and dropped once the pass is over, as the reports below.
             installation.Phase = (index, name) =>
             {
                 if (!IsDisposed && IsHandleCreated)
-                    BeginInvoke(new Action(delegate { Phase(index, name); }));
+                    BeginInvoke(new Action(delegate { if (steps.UpdateRunning) Phase(index, name); }));
             };
             // Reports are posted to the UI thread. A report that arrives after steps.UpdateRunning
             // turns false is dropped, so it cannot overwrite the footer for the ready or error
