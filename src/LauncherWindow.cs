@@ -995,7 +995,7 @@ namespace DaldaRia
                 await flow.Play(name, character, installed.asset_id, () => steps.CanStart);
             }
             finally { steps.EndLaunch(); }
-            // A step outcome other than None means the update steps now own the footer, so it is
+            // A mode other than Idle (0) means the update steps now own the footer, so it is
             // left alone.
             if (IsDisposed || steps.Mode != 0) return;
             if (ClientSessions.UpdatePending) ShowWaiting();
