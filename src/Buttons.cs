@@ -113,7 +113,7 @@ namespace DaldaRia
     }
 
     // The two button glyphs, drawn in a 14-unit box.
-    file static class ButtonGlyph
+    internal static class ButtonGlyph
     {
         public static void Draw(Graphics g, Glyph glyph, RectangleF box, Color color)
         {

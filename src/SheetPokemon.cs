@@ -124,6 +124,8 @@ namespace DaldaRia
                 filters[i].Count = State == LoadState.Ready || all.Count > 0 ? count.ToString() : "";
                 filters[i].Active = i == filter;
             }
+            // A new count widens its chip, so the row is placed again.
+            OnSizeChanged(EventArgs.Empty);
 
             for (int i = 0; i < orders.Length; i++)
                 orders[i].Active = i == order;

@@ -77,6 +77,10 @@ namespace DaldaRia.Tests
                 Assert.Equal(CharacterView.PokemonTab, sheet.Tab);
                 Assert.Equal(new[] { "Pikachu", "Eevee", "Onix" }, rig.Data.Pokemon.Select(item => item.Species));
                 Assert.True(Rig.Named(window, "Pokémon (3)").Visible);
+                // The counts widen the filter chips; the row still runs with 8 px gaps.
+                var chips = new[] { "Todos (3)", "Time (1)", "Day Care (1)", "Depósito (1)" }.Select(name => Rig.Named(window, name)).ToList();
+                for (int i = 1; i < chips.Count; i++)
+                    Assert.Equal(chips[i - 1].Right + 8, chips[i].Left);
                 Rig.Click(Rig.Named(window, "Resumo"));
                 Rig.Click(Rig.Named(window, "Pokémon (3)"));
                 Rig.Spin(50);
