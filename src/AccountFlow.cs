@@ -586,7 +586,8 @@ namespace DaldaRia
 
         public Task SwitchTo(string name)
         {
-            var account = accounts.FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+            SignedAccount account;
+            lock (accounts) account = accounts.FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
             if (account == null) return Done;
             return Guarded(async delegate
             {
@@ -815,10 +816,11 @@ namespace DaldaRia
         {
             store.RemoveSession(account.Name);
             bool current = ReferenceEquals(Current, account);
-            lock (accounts) { accounts.Remove(account); }
+            SignedAccount next;
+            lock (accounts) { accounts.Remove(account); next = accounts.FirstOrDefault(); }
             // Expiring an account that is not current only removes it, without an error.
             if (!current) return;
-            Current = accounts.FirstOrDefault();
+            Current = next;
             Screen = AccountScreen.Login;
             // Prefills the expired account's name so the person only types the password.
             SetPrefill(account.Name);

@@ -286,6 +286,8 @@ namespace DaldaRia {
             // If the flow is on a screen this panel does not host, the first view is shown but the
             // panel stays inactive.
             shown = active ? flow.Screen : views.Keys.First();
+            // The Open below counts for the OpenSerial the flow already has.
+            seenOpen = flow.OpenSerial;
             current = views[shown];
             current.Visible = true;
             Place();

@@ -120,7 +120,8 @@ namespace DaldaRia
 
             spin = new Ticker(this, delegate()
             {
-                Invalidate(new Rectangle(RightLeft, PanelTop, Width - RightLeft, 60));
+                // Only the Pokéball beside LoadingText in the identity panel turns.
+                Invalidate(new Rectangle(FactKey - 1, StageBox.Bottom + 61, 18, 18));
             });
 
             // Os sprites chegam depois de a ficha abrir; sem isso o painel ficava sem eles até o próximo repintar.

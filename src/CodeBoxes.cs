@@ -387,7 +387,7 @@ namespace DaldaRia
                 int box = 0;
                 // A click belongs to the next box once it passes the middle of the gap before it.
                 // MoveTo then clamps to the first empty box.
-                while (box < length - 1 && e.X >= Box(box + 1).X - Gap / 2)
+                while (box < length - 1 && e.X >= (Box(box).Right + Box(box + 1).X) / 2)
                 {
                     box++;
                 }

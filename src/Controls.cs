@@ -68,8 +68,6 @@ namespace DaldaRia
         {
             this.headline = headline;
             this.detail = detail;
-            // A new headline restarts the percentage at zero.
-            percent = 0;
             Changed();
         }
 

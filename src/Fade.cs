@@ -58,13 +58,20 @@ namespace DaldaRia {
 			// Clearing done before the call means the callback runs at most once.
 			Action callback = done;
 			done = null;
+			Bitmap lower = below, upper = above;
 			// Even if the callback throws, the overlay is hidden and the bitmaps are freed.
 			try {
 				if (callback != null) callback();
 			} finally {
-				// Hide before the bitmaps go, in case the callback built the screen.
-				Visible = false;
-				Release();
+				// Hide before the bitmaps go, in case the callback built the screen. A callback
+				// that played another transition keeps the overlay and frees only these bitmaps.
+				if (below == lower) {
+					Visible = false;
+					Release();
+				} else {
+					lower.Dispose();
+					upper.Dispose();
+				}
 			}
 		}
 

@@ -527,7 +527,12 @@ namespace DaldaRia
                 // continuations. An action waits for list reads already in flight, so it never
                 // overlaps them. Reads started later see Acting and defer themselves.
                 lock (reading) waiting = reading.ToArray();
-                if (waiting.Length > 0) await Task.WhenAll(waiting);
+                // A read that failed shows its own error; the action is sent all the same.
+                if (waiting.Length > 0)
+                {
+                    try { await Task.WhenAll(waiting); }
+                    catch (Exception) { }
+                }
                 if (mine == serial && Mine)
                 {
                     sent = true;

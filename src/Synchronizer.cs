@@ -156,7 +156,7 @@ public sealed class Synchronizer : IDisposable {
         // deleted or restored twice.
         foreach (Change c in state.files) {
             At(root, c.path);
-            At(work, "backup/" + c.path);
+            At(At(work, "backup"), c.path);
             if (!seen.Add(c.path)) throw new IOException("Registro de recuperação duplicado.");
         }
         // Called before any live file is deleted or moved, here and in Sync.
@@ -164,7 +164,7 @@ public sealed class Synchronizer : IDisposable {
         // Order matters: delete first, then prune empty directories, then restore. File.Move needs
         // the target path to be free.
         foreach (Change c in state.files) {
-            string live = At(root, c.path), backup = At(work, "backup/" + c.path);
+            string live = At(root, c.path), backup = At(At(work, "backup"), c.path);
             // Deletes the live file only when a backup exists to restore it, or when the path had
             // no original. If had_original is set but no backup exists, the move to backup never
             // happened, so the live file is still the original and is kept.
@@ -172,7 +172,7 @@ public sealed class Synchronizer : IDisposable {
         }
         RemoveEmptyDirectories(root);
         foreach (Change c in state.files) {
-            string live = At(root, c.path), backup = At(work, "backup/" + c.path);
+            string live = At(root, c.path), backup = At(At(work, "backup"), c.path);
             if (File.Exists(backup)) { Directory.CreateDirectory(Path.GetDirectoryName(live)); File.Move(backup, live); }
         }
         File.Delete(journal);
@@ -287,7 +287,7 @@ public sealed class Synchronizer : IDisposable {
         for (int i = 0; i < entries.Count; i++) {
             string progressSuffix = " (" + (i + 1) + "/" + entries.Count + ")";
             Progress("Baixando arquivos: " + Amount(done, total) + progressSuffix, Percent(done, total));
-            await Download(entries[i], At(work, "stage/" + entries[i].path),
+            await Download(entries[i], At(At(work, "stage"), entries[i].path),
                 read => { done += read; Progress("Baixando arquivos: " + Amount(done, total) + progressSuffix, Percent(done, total)); }, cancellation).ConfigureAwait(false);
         }
     }
@@ -317,7 +317,7 @@ public sealed class Synchronizer : IDisposable {
                 // Skips entries that are not needed, repeated entries, and entries whose declared
                 // length differs from the manifest.
                 if (!wanted.TryGetValue(item.FullName, out entry) || extracted.Contains(entry.path) || item.Length != entry.size) continue;
-                string target = At(work, "stage/" + entry.path);
+                string target = At(At(work, "stage"), entry.path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 bool valid = false;
                 try {
@@ -416,7 +416,7 @@ public sealed class Synchronizer : IDisposable {
                 Progress("Instalando arquivos verificados", 100);
                 LetGo();
                 foreach (Change c in changes) {
-                    string live = At(root, c.path), backup = At(work, "backup/" + c.path);
+                    string live = At(root, c.path), backup = At(At(work, "backup"), c.path);
                     // Every original, including stray files, is moved into backup before any
                     // staged file is installed. This way a rollback only has to delete and move
                     // back.
@@ -428,7 +428,7 @@ public sealed class Synchronizer : IDisposable {
                 foreach (Change c in changes.Where(c => !c.remove)) {
                     string live = At(root, c.path);
                     Directory.CreateDirectory(Path.GetDirectoryName(live));
-                    File.Move(At(work, "stage/" + c.path), live);
+                    File.Move(At(At(work, "stage"), c.path), live);
                 }
                 confirmed = await Confirm(desired, cancellation).ConfigureAwait(false);
                 File.Delete(At(work, "journal.json"));

@@ -41,7 +41,8 @@ internal sealed class TextField : Surface, IEntry
 	public bool Password
 	{
 		get { return password; }
-		set { password = value; ImeMode = value ? ImeMode.Disable : ImeMode.NoControl; Invalidate(); }
+		// Bullets and letters differ in width, so the scroll is rechecked.
+		set { password = value; ImeMode = value ? ImeMode.Disable : ImeMode.NoControl; Reveal(); Invalidate(); }
 	}
 
 	public bool Invalid

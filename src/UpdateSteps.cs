@@ -143,8 +143,9 @@ namespace DaldaRia
         {
             lock (gate)
             {
-                // One pass at a time; a second call returns at once and raises no outcome.
-                if (mode != Idle)
+                // One pass at a time, and none during a launch, which left it owed for Tick; a
+                // second call returns at once and raises no outcome.
+                if (mode != Idle || launching > 0)
                 {
                     return;
                 }

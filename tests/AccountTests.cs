@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -53,7 +54,17 @@ namespace DaldaRia.Tests
             using (var rig = new Rig())
             {
                 var window = rig.SignedIn("Red");
-                var sheet = Sheet(rig);
+                // A late detail: meanwhile the ticker redraws the Pokéball spinning beside "Carregando a
+                // ficha..." in the identity panel.
+                rig.Net.On("GET /v1/characters/detail", call => { Reply reply = Reply.Json(Detail); reply.Delay = 1000; return reply; });
+                Rig.Click(Rig.Named(window, "Ver ficha de Red"));
+                var sheet = Rig.Find<CharacterView>(window);
+                var redrawn = new List<Rectangle>();
+                Rig.Spin(100);
+                sheet.Invalidated += (sender, e) => redrawn.Add(e.InvalidRect);
+                Rig.Spin(200);
+                Assert.Contains(redrawn, area => area.Contains(52, 322));
+                Rig.Pump(() => rig.Data.DetailState == LoadState.Ready);
                 Assert.True(sheet.Visible);
                 Assert.False(rig.Launcher.Visible);
                 Assert.Equal("Red", sheet.Character);

@@ -94,6 +94,15 @@ namespace DaldaRia.Tests
                 Assert.True(Rig.Find<PortalView>(window).Visible);
                 Assert.Equal("", ((Dictionary<string, object>)rig.Portal.Inspect()["fields"])["account"]);
                 Assert.True(Rig.Named(window, "Cancelar").Visible);
+
+                // A panel built on a screen already open keeps what is typed there when the flow
+                // changes.
+                using (var portal = new PortalView(window.Flow))
+                {
+                    portal.Steps.Fill("account", "misty");
+                    window.Flow.Select("Red");
+                    Assert.Equal("misty", ((Dictionary<string, object>)portal.Steps.Inspect()["fields"])["account"]);
+                }
             }
         }
 

@@ -379,6 +379,8 @@ namespace DaldaRia.Tests
                 // A launch owes a pass, which waits for the launch and then for the games.
                 Assert.True(steps.BeginLaunch());
                 Assert.True(steps.ResumeNeeded);
+                Rig.Wait(steps.Run());
+                Assert.Equal(1, syncs);
                 Assert.False(Rig.Wait(steps.Tick()));
                 steps.EndLaunch();
                 steps.EndLaunch();
