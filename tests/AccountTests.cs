@@ -54,8 +54,8 @@ namespace DaldaRia.Tests
             using (var rig = new Rig())
             {
                 var window = rig.SignedIn("Red");
-                // A late detail: meanwhile the ticker redraws the Pokéball spinning beside "Carregando a
-                // ficha..." in the identity panel.
+                // A late detail: meanwhile the ticker redraws the Pokéball spinning beside
+                // "Carregando a ficha..." in the identity panel, around 52,322.
                 rig.Net.On("GET /v1/characters/detail", call => { Reply reply = Reply.Json(Detail); reply.Delay = 1000; return reply; });
                 Rig.Click(Rig.Named(window, "Ver ficha de Red"));
                 var sheet = Rig.Find<CharacterView>(window);
