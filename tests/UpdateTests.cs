@@ -108,7 +108,8 @@ namespace DaldaRia.Tests
                 // LoadChangelog's in-flight guard keeps it from leaving the machine.
                 Rig.Set(window, "loadingChangelog", true);
                 Rig.Click(Rig.Find<VerificationPanel>(window).Again);
-                Rig.Pump(() => rig.Installed("init.lua") == "r1:init.lua" && rig.Status == "Pronto para jogar");
+                // The status turns ready only after the swap, during which init.lua is briefly absent.
+                Rig.Pump(() => rig.Status == "Pronto para jogar" && rig.Installed("init.lua") == "r1:init.lua");
                 Assert.Equal(2, rig.Net.To("GET /releases/r1/init.lua").Count);
             }
         }
