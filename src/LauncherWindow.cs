@@ -302,13 +302,13 @@ namespace DaldaRia
         {
             base.OnMouseDown(e);
             // The top 56 px, above the line at y 55, drags the window.
-            if (e.Button == MouseButtons.Left && e.Y < 56) Native.Drag(this);
+            if (e.Button == MouseButtons.Left && e.Y < Shell.Top) Native.Drag(this);
         }
 
         protected override bool ProcessCmdKey(ref Message message, Keys keys)
         {
             // The window is borderless, so focus never reaches the dialog buttons on its own.
-            // While the dialog is open it keeps to itself: Tab cycles, Esc declines (RF HUD-03).
+            // While the dialog is open it keeps to itself: Tab cycles, Esc declines.
             if (confirm.Open)
             {
                 // Returning true consumes the key.
@@ -328,10 +328,10 @@ namespace DaldaRia
             if (!portal)
             {
                 // The footer strip runs from y 568 to the bottom, which is 92 px.
-                using (var fill = new SolidBrush(Ui.Footer)) g.FillRectangle(fill, 0, 568, Width, Height - 568);
-                using (var line = new SolidBrush(Ui.Line)) g.FillRectangle(line, 0, 568, Width, 1);
+                using (var fill = new SolidBrush(Ui.Footer)) g.FillRectangle(fill, 0, Shell.PlayTop, Width, Height - Shell.PlayTop);
+                using (var line = new SolidBrush(Ui.Line)) g.FillRectangle(line, 0, Shell.PlayTop, Width, 1);
             }
-            // the group divider rule is FU-5B (dois traços cinza, H11)
+            // the group divider rule (dois traços cinza)
             using (var rule = new SolidBrush(Ui.Separator))
             {
                 g.FillRectangle(rule, ruleLeft, 19, 1, 18);
@@ -505,7 +505,7 @@ namespace DaldaRia
             // rule.
             ruleLeft = status.Left - 14;
             site.Left = ruleLeft - 14 - site.Width;
-            Invalidate(new Rectangle(0, 0, Width, 56));
+            Invalidate(new Rectangle(0, 0, Width, Shell.Top));
         }
 
         void OnFlowChanged()
@@ -530,7 +530,7 @@ namespace DaldaRia
         }
 
         // A screen change moves between the portal and the launcher, whose frames differ, so
-        // it fades like every other move instead of jumping (beta.8, RF Launcher v2.0 22-08A).
+        // it fades like every other move instead of jumping.
         void Swap(Action change)
         {
             bool portalBefore = portal;
@@ -663,7 +663,7 @@ namespace DaldaRia
         }
         const string ForgetText = "O nome e a aprovação deste computador serão apagados. No próximo login o código do e-mail será pedido de novo.";
 
-        // The password and the code must not survive a minimised window (beta.9, RF P1-15).
+        // The password and the code must not survive a minimised window.
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
@@ -762,8 +762,7 @@ namespace DaldaRia
         }
 
         // Pulls the completed and total counts, and the written and total bytes out of the
-        // synchronizer's message, which already carries both as "N/M" and "N de X MB"
-        // (RF Launcher v2.0 2-01 / 17-13).
+        // synchronizer's message, which already carries both as "N/M" and "N de X MB".
         void ShowProgress(string message, int percent)
         {
             percent = Math.Max(0, Math.Min(100, percent));
@@ -782,7 +781,7 @@ namespace DaldaRia
         {
             verification.Complete();
             verification.Busy = false;
-            verification.SetVersion(ShortVersion(result.release_id), installation == null ? null : (DateTime?)installation.Updated);
+            verification.SetVersion(ShortVersion(result.release_id), installation == null ? null : installation.Updated);
             status.Set("Pronto para jogar", Ui.Green, false);
             home.SetVerification("Pronto para jogar", "versão " + ShortVersion(result.release_id), Ui.Green, false);
             progress.Set("Integridade confirmada", "Tudo pronto. Escolha um personagem e clique em Jogar para abrir o LanveBex.", 100, Ui.Green, false);
@@ -853,7 +852,7 @@ namespace DaldaRia
         }
 
         // Reads what the launcher left behind, so the badges do not wait for a check that cannot
-        // run while a game holds the files open (RF Launcher v2.0 2-20 / 15-02).
+        // run while a game holds the files open.
         async Task<PeekResult> LookInstalled()
         {
             PeekResult peek = await ClientSessions.Look(LauncherSettings.ManifestUrl, false, cancellation.Token);
@@ -912,9 +911,8 @@ namespace DaldaRia
                     ShowWaiting();
                     break;
                 case StepOutcome.LookFailed:
-                    // Quitting cancels the wait inside the read, and that surfaces here as an error
-                    // (RF Launcher v2.0 20-B19). Reporting it would flash 'Não foi possível' while
-                    // the window is already going away.
+                    // Quitting cancels the wait inside the read, and that surfaces here as an error.
+                    // Reporting it would flash 'Não foi possível' while the window is already going away.
                     if (cancellation.IsCancellationRequested) break;
                     // a game may have just closed; one recheck still has to run later
                     if (steps.ResumeNeeded) watch.Start();
