@@ -295,7 +295,7 @@ namespace DaldaRia {
                 var aura = Wire.Obj(d, "aura");
                 if (aura != null) {
                     p.AuraName = Wire.Text(aura, "name", 60);
-                    p.AuraIntensity = Math.Max(0, Math.Min(MaximumDevices, Wire.Int(aura, "intensity")));
+                    p.AuraIntensity = Math.Max(0, Math.Min(100, Wire.Int(aura, "intensity")));
                 }
                 var ribbons = Wire.List(d, "ribbons");
                 if (ribbons != null)

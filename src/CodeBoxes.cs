@@ -443,7 +443,7 @@ namespace DaldaRia
             Graphics graphics = e.Graphics;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // Digits use size 24 in boxes at least 50 tall and 22 otherwise.
-            Font digit = Ui.Display(Height >= Widest ? 24f : Middle);
+            Font digit = Ui.Display(Height >= Widest ? 24f : 22f);
             // No caret is drawn while everything is selected or when the caret is past the last
             // box.
             int caretMark = (Focused && !all && caret < length) ? caret : -1;

@@ -87,8 +87,8 @@ sealed class SheetSummary : Surface {
         Rectangle panel = BadgesPanel;
         // Eight badges fit into the panel width minus an 18 px margin on each side, with seven
         // gaps floored at 4. A 400 px panel gives (400 - 36 - 240) / 7 = 17.
-        int gap = Math.Max(4, (panel.Width - ArtTop * 2 - Badge * 8) / 7);
-        return new Rectangle(panel.X + ArtTop + index * (Badge + gap), panel.Y + FaintedArt, Badge, Badge);
+        int gap = Math.Max(4, (panel.Width - 18 * 2 - Badge * 8) / 7);
+        return new Rectangle(panel.X + 18 + index * (Badge + gap), panel.Y + 46, Badge, Badge);
     }
 
     RectangleF MedalBox(int index, int chapters) {
@@ -96,8 +96,8 @@ sealed class SheetSummary : Surface {
         int steps = Math.Max(1, chapters);
         // A single chapter gets a zero gap, which avoids dividing by steps - 1 = 0. Zero chapters
         // are treated as one. Six chapters in a 400 px panel give (400 - 36 - 192) / 5 = 34.4.
-        float gap = steps > 1 ? Math.Max(6f, (panel.Width - ArtTop * 2 - steps * Medal) / (float)(steps - 1)) : 0f;
-        return new RectangleF(panel.X + ArtTop + index * (Medal + gap), panel.Y + 45f, Medal, Medal);
+        float gap = steps > 1 ? Math.Max(6f, (panel.Width - 18 * 2 - steps * Medal) / (float)(steps - 1)) : 0f;
+        return new RectangleF(panel.X + 18 + index * (Medal + gap), panel.Y + 45f, Medal, Medal);
     }
 
     Rectangle SlotBox(int index) {
@@ -196,12 +196,12 @@ sealed class SheetSummary : Surface {
         Ui.Fill(g, panel, 14f, Ui.Raised);
         Ui.Frame(g, panel, 14f, Ui.Border);
         Font label = Ui.Mono(10.5f);
-        int add = Ui.Tracked(g, "INSÍGNIAS DE KANTO", label, Ui.Muted, panel.X + ArtTop, panel.Y + 22 - Ui.Cell(label) / 2, 1);
+        int end = Ui.Tracked(g, "INSÍGNIAS DE KANTO", label, Ui.Muted, panel.X + 18, panel.Y + 22 - Ui.Cell(label) / 2, 1);
         if (detail == null) {
             for (int i = 0; i < 8; i++) Ui.Fill(g, BadgeBox(i), 7f, Ui.Track);
             return;
         }
-        Ui.Middle(g, "·  " + detail.Badges.Count(item => item.Earned) + " de " + Math.Max(8, detail.Badges.Count), label, Ui.Faint, add + 8, panel.Y + 22);
+        Ui.Middle(g, "·  " + detail.Badges.Count(item => item.Earned) + " de " + Math.Max(8, detail.Badges.Count), label, Ui.Faint, end + 8, panel.Y + 22);
         // Badges past the eighth are not drawn, though the header count above includes them.
         for (int i = 0; i < detail.Badges.Count && i < 8; i++) {
             Rectangle box = BadgeBox(i);
@@ -216,17 +216,17 @@ sealed class SheetSummary : Surface {
         Ui.Fill(g, panel, 14f, Ui.Raised);
         Ui.Frame(g, panel, 14f, Ui.Border);
         Font label = Ui.Mono(10.5f);
-        int add = Ui.Tracked(g, "TRILHA DO TREINADOR", label, Ui.Muted, panel.X + ArtTop, panel.Y + 22 - Ui.Cell(label) / 2, 1);
+        int end = Ui.Tracked(g, "TRILHA DO TREINADOR", label, Ui.Muted, panel.X + 18, panel.Y + 22 - Ui.Cell(label) / 2, 1);
         int steps = detail == null ? 6 : detail.Trail.Chapters;
         // With no detail, six placeholder medals are drawn whatever the trail would hold.
         if (detail == null) { for (int i = 0; i < 6; i++) using (var brush = new SolidBrush(Ui.Track)) g.FillEllipse(brush, MedalBox(i, 6)); return; }
         if (steps == 0) {
-            Ui.Middle(g, "Sem registro", Ui.Sans(13f), Ui.Faint, panel.X + ArtTop, panel.Y + 61);
+            Ui.Middle(g, "Sem registro", Ui.Sans(13f), Ui.Faint, panel.X + 18, panel.Y + 61);
             return;
         }
         // The numerator counts every medal entry, while the drawn circles light only for indices 1
         // to steps.
-        Ui.Middle(g, "·  " + detail.Trail.Medals.Count + " de " + steps, label, Ui.Faint, add + 8, panel.Y + 22);
+        Ui.Middle(g, "·  " + detail.Trail.Medals.Count + " de " + steps, label, Ui.Faint, end + 8, panel.Y + 22);
         Font number = Ui.Semibold(13f);
         for (int i = 0; i < steps; i++) {
             RectangleF box = MedalBox(i, steps);
@@ -248,9 +248,9 @@ sealed class SheetSummary : Surface {
         Ui.Frame(g, panel, 14f, Ui.Border);
         Font label = Ui.Mono(10.5f);
         // The header midline sits at y 212, 20 px below the top of the team panel.
-        int header = TeamHeight;
+        int header = TeamTop + 20;
         Icons.Pokeball(g, new RectangleF(20f, header - 7, 14f, 14f), 0f);
-        int add = Ui.Tracked(g, "TIME", label, Ui.Muted, 42, header - Ui.Cell(label) / 2, 1);
+        int end = Ui.Tracked(g, "TIME", label, Ui.Muted, 42, header - Ui.Cell(label) / 2, 1);
         if (detail == null) {
             for (int i = 0; i < 6; i++) Ui.Fill(g, SlotBox(i), 10f, Ui.Track);
             return;
@@ -261,15 +261,15 @@ sealed class SheetSummary : Surface {
                 NoTeamPicture, NoTeamPicture);
             g.DrawImage(Art.Get("vazio_time", picture.Size), picture);
             int text = picture.Right + 28;
-            // A right margin of Medal (32 px) is kept for the wrapped text.
-            int wrap = Width - Medal - text;
+            // A right margin of 32 px is kept for the wrapped text.
+            int wrap = Width - 32 - text;
             Font line = Ui.Display(19f);
             Font hint = Ui.Sans(13.5f);
             Ui.Draw(g, NoTeam, line, Ui.Text, new Rectangle(text, 288 - Ui.Cell(line) / 2, wrap, Ui.Cell(line)), TextFormatFlags.EndEllipsis);
             Ui.Draw(g, NoTeamText, hint, Ui.Body, new Rectangle(text, 318 - Ui.Cell(hint) / 2, wrap, Ui.Cell(hint)), TextFormatFlags.EndEllipsis);
             return;
         }
-        Ui.Middle(g, "·  " + occupied + " de 6", label, Ui.Faint, add + 8, header);
+        Ui.Middle(g, "·  " + occupied + " de 6", label, Ui.Faint, end + 8, header);
         // A team array shorter than six renders its missing slots as empty, and entries past the
         // sixth are not drawn.
         for (int i = 0; i < 6; i++) PaintSlot(g, i, SlotBox(i), i < detail.Team.Length ? detail.Team[i] : null);
@@ -303,7 +303,7 @@ sealed class SheetSummary : Surface {
         if (slot.Looktype <= 0 || slotSilhouettes[index]) {
             // With these constants the ball is always 36 px: min(36, 60) for normal art and
             // min(36, 42) for fainted art.
-            float size = Math.Min(SlotTop, art.Height - 4);
+            float size = Math.Min(36, art.Height - 4);
             Stage.Ball(g, new RectangleF(box.X + box.Width / 2f - size / 2, art.Bottom - size - 4, size, size), Ui.Track);
             slotBalls[index] = true;
         }
@@ -314,25 +314,25 @@ sealed class SheetSummary : Surface {
         // up to the value.
         if (slot.Stars is int stars)
             for (int i = 0; i < 5; i++)
-                Icons.Star(g, new RectangleF(box.X + 7 + i * SlotGap, box.Y + 6, star, star), i < stars ? Ui.Accent : Ui.Ring);
+                Icons.Star(g, new RectangleF(box.X + 7 + i * 10, box.Y + 6, star, star), i < stars ? Ui.Accent : Ui.Ring);
         if (shiny) Icons.Draw(g, Icon.Sparkle, new RectangleF(box.Right - 22, box.Y + 4, 16, 16), Ui.Accent);
         if (fainted) {
             Font tag = Ui.Semibold(11.5f);
             int pill = Ui.Measure("desmaiado", tag) + 16;
             // The pill is 18 px tall and starts 3 px below the art.
-            Rectangle bubble = new Rectangle(box.X + (box.Width - pill) / 2, art.Bottom + 3, pill, ArtTop);
+            Rectangle bubble = new Rectangle(box.X + (box.Width - pill) / 2, art.Bottom + 3, pill, 18);
             slotPill[index] = bubble;
             Ui.Fill(g, bubble, 9f, Ui.Mix(Ui.RedFill, Ui.Track, .35f));
             Ui.Middle(g, "desmaiado", tag, Ui.Text, bubble.X + 8, bubble.Y + bubble.Height / 2);
         }
-        const int artEnd = PanelsHeight;
-        const int line = ArtTop;
+        const int artEnd = 100;
+        const int line = 18;
         // The species midline is 100 px into the slot. Level and nick each add 18 px, so in a 160
         // px slot the lowest midline is 136.
-        int type = box.Y + artEnd;
-        Centered(g, SpeciesText(slot), Ui.Semibold(13f), fainted ? Ui.Soft : Ui.Text, box, type);
-        if (slot.Level is int level) { type += line; Centered(g, "Nível " + level, Ui.Mono(11f), Ui.Faint, box, type); }
-        if (!string.IsNullOrEmpty(slot.Nick)) { type += line; Centered(g, "“" + slot.Nick + "”", Ui.Sans(12f), Ui.Muted, box, type); }
+        int middle = box.Y + artEnd;
+        Centered(g, SpeciesText(slot), Ui.Semibold(13f), fainted ? Ui.Soft : Ui.Text, box, middle);
+        if (slot.Level is int level) { middle += line; Centered(g, "Nível " + level, Ui.Mono(11f), Ui.Faint, box, middle); }
+        if (!string.IsNullOrEmpty(slot.Nick)) { middle += line; Centered(g, "“" + slot.Nick + "”", Ui.Sans(12f), Ui.Muted, box, middle); }
     }
 
     static void Centered(Graphics g, string text, Font font, Color color, Rectangle box, int middle) {
