@@ -13,8 +13,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Web.Script.Serialization;
-using Tuple2 = System.Tuple<string, string>;
-using Tuple3 = System.Tuple<long, System.DateTime>;
+using ManifestReply = System.Tuple<string, string>;
+using FileStamp = System.Tuple<long, System.DateTime>;
 namespace DaldaRia {
 public sealed class Synchronizer : IDisposable {
     static readonly CultureInfo Brazil = CultureInfo.GetCultureInfo("pt-BR");
@@ -23,7 +23,7 @@ public sealed class Synchronizer : IDisposable {
     readonly Uri endpoint;
     readonly HttpClient http;
     readonly FileStream updateLock;
-    Dictionary<string, Tuple3> verified;
+    Dictionary<string, FileStamp> verified;
     string verifiedManifest, verifiedTag;
     internal static FileStream OpenLock(string path) {
         try {
@@ -177,7 +177,7 @@ public sealed class Synchronizer : IDisposable {
         }
         File.Delete(journal);
     }
-    async Task<Tuple2> FetchManifest(string tag, CancellationToken cancellation) {
+    async Task<ManifestReply> FetchManifest(string tag, CancellationToken cancellation) {
         using (var request = new HttpRequestMessage(HttpMethod.Get, endpoint)) {
             if (tag != null) request.Headers.TryAddWithoutValidation("If-None-Match", tag);
             using (HttpResponseMessage response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
@@ -374,7 +374,7 @@ public sealed class Synchronizer : IDisposable {
         // Recover runs first so an interrupted earlier run is undone before files are compared.
         Recover(); KeepClientLog(); Phase(2, "Verificando cliente");
         Progress("Consultando atualizações", 0);
-        Tuple2 fetched = await FetchManifest(null, cancellation).ConfigureAwait(false);
+        ManifestReply fetched = await FetchManifest(null, cancellation).ConfigureAwait(false);
         Manifest manifest = json.Deserialize<Manifest>(fetched.Item1);
         Dictionary<string, Entry> desired = Validate(manifest);
         var needed = new List<Entry>(); int scanned = 0;
@@ -407,7 +407,7 @@ public sealed class Synchronizer : IDisposable {
 
         var changes = unexpected.Select(path => new Change { path = path, had_original = true, remove = true }).ToList();
         changes.AddRange(needed.Select(e => new Change { path = e.path, had_original = File.Exists(At(root, e.path)), remove = false }));
-        Dictionary<string, Tuple3> confirmed;
+        Dictionary<string, FileStamp> confirmed;
         if (changes.Count > 0) {
             // The journal is written before any live file is moved, so an interruption from here
             // on can be rolled back by Recover on the next Sync.
@@ -443,11 +443,11 @@ public sealed class Synchronizer : IDisposable {
         return new SyncResult { release_id = manifest.release_id, asset_id = manifest.asset_id,
             downloaded = needed.Count, removed = unexpected.Count, packed = packed };
     }
-    async Task<Dictionary<string, Tuple3>> Confirm(Dictionary<string, Entry> desired, CancellationToken cancellation) {
+    async Task<Dictionary<string, FileStamp>> Confirm(Dictionary<string, Entry> desired, CancellationToken cancellation) {
         Phase(3, "Confirmando integridade");
         // Keyed by full path without regard to case. Stores length and last write time for the
         // quick check in IsCurrent.
-        var verified = new Dictionary<string, Tuple3>(StringComparer.OrdinalIgnoreCase);
+        var verified = new Dictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
         int checkedFiles = 0;
         foreach (Entry entry in desired.Values) {
             cancellation.ThrowIfCancellationRequested();
@@ -499,7 +499,7 @@ public sealed class Synchronizer : IDisposable {
             if ((entry.Attributes & FileAttributes.ReparsePoint) != 0) return false;
             var file = entry as FileInfo;
             if (file == null) { if (!Unchanged((DirectoryInfo)entry, ref seen)) return false; continue; }
-            file.Refresh(); Tuple3 stamp;
+            file.Refresh(); FileStamp stamp;
             // Compares only length and last write time, with no rehashing.
             if (!verified.TryGetValue(file.FullName, out stamp) || file.Length != stamp.Item1 || file.LastWriteTimeUtc != stamp.Item2) return false;
             seen++;

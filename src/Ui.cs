@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using Graph = System.Drawing.Graphics;
 
 namespace DaldaRia
 {
@@ -28,7 +27,7 @@ namespace DaldaRia
 
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
         {
-            Graph graph = e.Graphics;
+            System.Drawing.Graphics graph = e.Graphics;
             graph.SmoothingMode = SmoothingMode.AntiAlias;
             var shape = new System.Drawing.RectangleF(0, 0, Width, Height);
 
@@ -67,7 +66,7 @@ namespace DaldaRia
 
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
         {
-            Graph graph = e.Graphics;
+            System.Drawing.Graphics graph = e.Graphics;
             System.Drawing.Font font = Ui.Sans(13.5f);
             System.Drawing.Color ink = Hover ? Ui.Text : Ui.Link;
             Ui.Middle(graph, caption, font, ink, 4, Height / 2);
@@ -153,7 +152,7 @@ namespace DaldaRia
 
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
         {
-            Graph g = e.Graphics;
+            System.Drawing.Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             var box = new System.Drawing.RectangleF(0, 4, 18, 18);
             Ui.Fill(g, box, 4, isChecked ? Ui.Accent : Ui.Raised);
