@@ -110,12 +110,12 @@ namespace DaldaRia
 
 				int textX = row.X + 62;
 				int mineWidth = current.This ? Ui.Measure("este computador", mine) + 20 : 0;
-				// Despite its name this holds a width. It runs from textX to 16 short of the row's
-				// right edge, less the pill and its 12px gap when the pill is shown.
-				int textRight = row.Right - 16 - (mineWidth > 0 ? mineWidth + 12 : 0) - textX;
+				// It runs from textX to 16 short of the row's right edge, less the pill and its 12px gap
+				// when the pill is shown.
+				int textWidth = row.Right - 16 - (mineWidth > 0 ? mineWidth + 12 : 0) - textX;
 
-				Ui.Draw(g, Title(current), item, Ui.Text, new Rectangle(textX, row.Y + 18 - Ui.Cell(item) / 2, textRight, Ui.Cell(item)), TextFormatFlags.EndEllipsis);
-				Ui.Draw(g, Format.Moment(current.At) + "  ·  " + Address(current), detail, Ui.Faint, new Rectangle(textX, row.Y + 37 - Ui.Cell(detail) / 2, textRight, Ui.Cell(detail)), TextFormatFlags.EndEllipsis);
+				Ui.Draw(g, Title(current), item, Ui.Text, new Rectangle(textX, row.Y + 18 - Ui.Cell(item) / 2, textWidth, Ui.Cell(item)), TextFormatFlags.EndEllipsis);
+				Ui.Draw(g, Format.Moment(current.At) + "  ·  " + Address(current), detail, Ui.Faint, new Rectangle(textX, row.Y + 37 - Ui.Cell(detail) / 2, textWidth, Ui.Cell(detail)), TextFormatFlags.EndEllipsis);
 
 				if (mineWidth != 0)
 				{

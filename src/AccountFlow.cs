@@ -681,9 +681,9 @@ namespace DaldaRia
             // An OK result that carries a session means the service rotated it. The new value must
             // reach the store, or the next request would use the old one.
             bool replaced = result.IsOk && result.Session.Length > 0;
-            bool meDevice;
-            lock (accounts) meDevice = accounts.Contains(account);
-            StoredAccount record = meDevice ? store.Find(account.Name) : null;
+            bool listed;
+            lock (accounts) listed = accounts.Contains(account);
+            StoredAccount record = listed ? store.Find(account.Name) : null;
             // The account left the store or list while the request was out. The fresh session is
             // ended so it does not stay open with no owner.
             if (replaced && record == null)
@@ -692,7 +692,7 @@ namespace DaldaRia
                 End(result.Session);
                 return result;
             }
-            if (!meDevice) return result;
+            if (!listed) return result;
             if (result.IsError("session_expired"))
             {
                 // The session changed while this request ran, so the account is kept. The caller

@@ -35,12 +35,12 @@ internal static class ChangelogFeed {
  /// <summary>
  /// Rejects control characters 0–31 and 127–159.
  /// </summary>
- static bool Text(string value,int maximum){if(string.IsNullOrWhiteSpace(value)||value.Length>maximum)return false;foreach(var c in value)if(c<32||(c>=127&&c<160))return false;return true;}
+ static bool ValidText(string value,int maximum){if(string.IsNullOrWhiteSpace(value)||value.Length>maximum)return false;foreach(var c in value)if(c<32||(c>=127&&c<160))return false;return true;}
  static List<ChangelogEntry> Validate(ChangelogFile file){
   if(file==null||file.schema!=1||file.entries==null||file.entries.Count>MaximumEntries)throw new IOException("Changelog inválido.");
   DateTime parsed;
   foreach(var entry in file.entries){
-   if(entry==null||!Regex.IsMatch(entry.date??"","^[0-9]{4}-[0-9]{2}-[0-9]{2}$")||!DateTime.TryParseExact(entry.date,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out parsed)||!Text(entry.title,80)||entry.items!=null&&(entry.items.Count>MaximumItems||!entry.items.All(item=>Text(item,300)))||entry.tag!=null&&(entry.tag.Length<2||entry.tag.Length>14||entry.tag.Trim()!=entry.tag||!entry.tag.All(c=>c==' '||char.IsUpper(c))))throw new IOException("Changelog inválido.");
+   if(entry==null||!Regex.IsMatch(entry.date??"","^[0-9]{4}-[0-9]{2}-[0-9]{2}$")||!DateTime.TryParseExact(entry.date,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out parsed)||!ValidText(entry.title,80)||entry.items!=null&&(entry.items.Count>MaximumItems||!entry.items.All(item=>ValidText(item,300)))||entry.tag!=null&&(entry.tag.Length<2||entry.tag.Length>14||entry.tag.Trim()!=entry.tag||!entry.tag.All(c=>c==' '||char.IsUpper(c))))throw new IOException("Changelog inválido.");
    if(entry.tag==null)entry.tag="UPDATE";if(entry.items==null)entry.items=new List<string>();
   }
   // Fixed-width yyyy-MM-dd strings sort by date under ordinal comparison, and entries with the

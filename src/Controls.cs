@@ -112,14 +112,14 @@ namespace DaldaRia
             Font mono = Ui.Mono(13.0f);
             Font detail = DetailFont;
             string number = percent + "%";
-            // Despite its name, this is a baseline: the headline is centred on y = 10, and the
+            // This is a baseline: the headline is centred on y = 10, and the
             // percentage shares its baseline. The detail line is centred on y = 35.
-            int middle = 10 - Ui.Cell(head) / 2 + Ui.Ascent(head);
+            int baseline = 10 - Ui.Cell(head) / 2 + Ui.Ascent(head);
             int used = Ui.Measure(number, mono);
             Ui.Draw(g, headline, head, Ui.Text,
                 new Rectangle(0, 10 - Ui.Cell(head) / 2, Width - used - 16, Ui.Cell(head)),
                 TextFormatFlags.EndEllipsis);
-            Ui.Baseline(g, number, mono, Ui.Value, Width - used, middle);
+            Ui.Baseline(g, number, mono, Ui.Value, Width - used, baseline);
             Ui.Draw(g, this.detail, detail, Ui.Detail,
                 new Rectangle(0, 35 - Ui.Cell(detail) / 2, Width, Ui.Cell(detail)),
                 TextFormatFlags.EndEllipsis);

@@ -170,11 +170,11 @@ namespace DaldaRia
                 if (File.Exists(previous)) File.Delete(previous);
                 return 0;
             }
-            catch (Exception item)
+            catch (Exception ex)
             {
                 // The error log is written into ".updater", next to the staged copy. Exit code 1
                 // means failure, and 2 means the request was refused.
-                File.WriteAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "launcher-update-error.txt"), item.ToString());
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "launcher-update-error.txt"), ex.ToString());
                 return 1;
             }
         }

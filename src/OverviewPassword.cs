@@ -174,11 +174,11 @@ namespace DaldaRia
             float track = Width - noteWidth - 16;
             // At 364 px wide, the track is 364 - noteWidth - 16; three 6-px gaps come off it and
             // the rest splits into four.
-            float slot = (track - 3 * barGap) / 4f;
+            float slot = (track - 3 * BarGap) / 4f;
             Color tone = PasswordStrength.Tone(score);
             for (int index = 0; index < 4; index++)
             {
-                Ui.Fill(g, new RectangleF(index * (slot + barGap), Height / 2f - 2, slot, 4), 2,
+                Ui.Fill(g, new RectangleF(index * (slot + BarGap), Height / 2f - 2, slot, 4), 2,
                     index < score ? tone : Ui.Track);
             }
 
@@ -187,6 +187,6 @@ namespace DaldaRia
             Ui.Middle(g, note, font, noteColor, Width - Ui.Measure(note, font), Height / 2);
         }
 
-        const int barGap = 6;
+        const int BarGap = 6;
     }
 }

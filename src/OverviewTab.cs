@@ -263,18 +263,18 @@ namespace DaldaRia
         // O e-mail e a marca dividem o espaço que sobra à direita do ícone.
         void PlaceEmail(string email, string mark, out Rectangle text, out Rectangle pill)
         {
-            int sentence = TextLeft + 24;
+            int left = TextLeft + 24;
             int line = EmailLine;
             // The pill is 30 px wider than its label: 8 before the 12-px icon, the label at +24,
             // and 6 after it.
             int badge = mark.Length == 0 ? 0 : 30 + Ui.Measure(mark, MarkFont);
             // The email gets what is left after the pill and its 14-px gap, never below 0. With
             // Banner.Right 872 and a 70-px label: 652 - 182 - 114 = 356.
-            int space = Math.Max(0, TextRight - sentence - (badge > 0 ? badge + 14 : 0));
+            int space = Math.Max(0, TextRight - left - (badge > 0 ? badge + 14 : 0));
             // The email is narrowed only as far as needed, so the pill sits right after it and the
             // email ellipsizes instead of pushing the pill out.
             int width = Math.Min(Ui.Measure(email, EmailFont), space);
-            text = new Rectangle(sentence, line - Ui.Cell(EmailFont) / 2, width, Ui.Cell(EmailFont));
+            text = new Rectangle(left, line - Ui.Cell(EmailFont) / 2, width, Ui.Cell(EmailFont));
             pill = badge == 0 ? Rectangle.Empty : new Rectangle(text.Right + 14, line - 11, badge, 22);
         }
 

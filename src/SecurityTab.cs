@@ -389,10 +389,10 @@ namespace DaldaRia {
             var text = block.Text;
             if (text.Length == 0 || area.IsEmpty) return new List<string>();
             var lines = Ui.Lines(text, MessageFont, area.Right - x);
-            var rowed = Math.Max(1, area.Height / MessageLine);
-            if (lines.Count <= rowed) return lines;
-            var shown = lines.Take(rowed - 1).ToList();
-            shown.Add(string.Join(" ", lines.Skip(rowed - 1).ToArray()));
+            var rows = Math.Max(1, area.Height / MessageLine);
+            if (lines.Count <= rows) return lines;
+            var shown = lines.Take(rows - 1).ToList();
+            shown.Add(string.Join(" ", lines.Skip(rows - 1).ToArray()));
             return shown;
         }
 

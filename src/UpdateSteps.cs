@@ -153,7 +153,7 @@ namespace DaldaRia
             }
 
             Outcome(StepOutcome.Working, null);
-            bool replaced = false;
+            bool busy = false;
             Exception failure = null;
             try
             {
@@ -220,14 +220,14 @@ namespace DaldaRia
             catch (UpdateBusyException)
             {
                 // Busy folder: watch without owing a resume.
-                replaced = true;
+                busy = true;
             }
             catch (Exception error)
             {
                 failure = error;
             }
 
-            if (replaced)
+            if (busy)
             {
                 await LookStep(true);
                 return;
@@ -276,14 +276,14 @@ namespace DaldaRia
             // run the pass now.
             if (!lockBusy && !GamesOpen())
             {
-                bool playing;
+                bool canRetry;
                 lock (gate)
                 {
                     // Retries only with no launch in progress and no busy flow; otherwise Tick
                     // picks the owed pass up later.
-                    playing = launching == 0 && !FlowBusy();
+                    canRetry = launching == 0 && !FlowBusy();
                 }
-                if (playing)
+                if (canRetry)
                 {
                     // The nested pass raises its own outcomes, so no Looking result is reported
                     // here.

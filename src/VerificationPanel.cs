@@ -200,8 +200,8 @@ namespace DaldaRia
             int span = (names.Length - 1) * Row;
             // x = 37 centres the 2 px line on the glyph column (Pad + 10 = 38). y = 100 is the
             // first box's centre (First + 18), and span reaches the last box's centre.
-            using (var pen = new SolidBrush(Ui.Border)) g.FillRectangle(pen, 37, 100, 2, span);
-            using (var pen = new SolidBrush(Ui.Accent)) g.FillRectangle(pen, 37, 100, 2,
+            using (var brush = new SolidBrush(Ui.Border)) g.FillRectangle(brush, 37, 100, 2, span);
+            using (var brush = new SolidBrush(Ui.Accent)) g.FillRectangle(brush, 37, 100, 2,
                 (int)Math.Round(span * Fill));
 
             Font name = Ui.Sans(14.0f);
@@ -209,22 +209,22 @@ namespace DaldaRia
             for (int i = 0; i < names.Length; i++)
             {
                 int row = First + i * Row;
-                int top = row + 18;
+                int centre = row + 18;
                 PaintIcon(g, StepBox(i), states[i]);
                 Ui.Middle(g, names[i], name,
-                    states[i] == StepState.Done ? Ui.Done : states[i] == StepState.Pending ? Ui.Pending : Ui.Text, Head, top);
+                    states[i] == StepState.Done ? Ui.Done : states[i] == StepState.Pending ? Ui.Pending : Ui.Text, Head, centre);
 
-                string done = "aguardando";
+                string status = "aguardando";
                 Color tone = Ui.Meta;
                 switch (states[i])
                 {
-                    case StepState.Done: done = "concluído"; break;
+                    case StepState.Done: status = "concluído"; break;
                     // The active step shows its meta line once SetProgress has supplied one.
-                    case StepState.Active: done = this.meta ?? "em andamento"; tone = Ui.Accent; break;
-                    case StepState.Failed: done = "erro"; tone = Ui.Red; break;
+                    case StepState.Active: status = this.meta ?? "em andamento"; tone = Ui.Accent; break;
+                    case StepState.Failed: status = "erro"; tone = Ui.Red; break;
                 }
                 // The state word is right-aligned to the card's right border.
-                Ui.Middle(g, done, mono, tone, End - Ui.Measure(done, mono), top);
+                Ui.Middle(g, status, mono, tone, End - Ui.Measure(status, mono), centre);
             }
 
             // The footer's two facts.
