@@ -270,8 +270,7 @@ namespace DaldaRia {
             // One view can serve several screens, so each is added and subscribed only once.
             foreach (ScreenView view in views.Values.Distinct()) {
                 Controls.Add(view);
-                ScreenView screen = view;
-                screen.Activated += name => { if (flow.Current != null) Activated(flow.Current.Name, name); };
+                view.Activated += name => { if (flow.Current != null) Activated(flow.Current.Name, name); };
             }
             flow.Changed += OnChanged;
             tick.Tick += delegate {

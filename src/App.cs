@@ -137,9 +137,9 @@ namespace DaldaRia
         public readonly TextButton Reload = new TextButton("Atualizar");
         readonly TabButton[] tabs = new[]
         {
-            new TabButton(Icon.Grid, TabNames[0]),
-            new TabButton(Icon.People, TabNames[1]),
-            new TabButton(Icon.Lock, TabNames[2])
+            new TabButton(Icon.Grid, TabNames[Overview]),
+            new TabButton(Icon.People, TabNames[Characters]),
+            new TabButton(Icon.Lock, TabNames[Security])
         };
 
         readonly OverviewTab overview;
@@ -157,14 +157,13 @@ namespace DaldaRia
             securityFlow = new SecurityFlow(flow, client);
             security = new SecurityTab(flow, data, securityFlow);
 
-            foreach (TabButton one in tabs)
+            foreach (TabButton button in tabs)
             {
                 // The index is looked up when the click happens, so it always matches the button's
                 // place in tabs.
-                TabButton pressed = one;
-                pressed.Click += delegate { ShowTab(Array.IndexOf(tabs, pressed)); };
-                pressed.Moved += Step;
-                Controls.Add(pressed);
+                button.Click += delegate { ShowTab(Array.IndexOf(tabs, button)); };
+                button.Moved += Step;
+                Controls.Add(button);
             }
 
             Controls.Add(Reload);
@@ -369,7 +368,7 @@ namespace DaldaRia
             int x = 60 + Ui.Measure(Title, Ui.Display(22f)) + 28;
             foreach (TabButton item in tabs)
             {
-                item.Location = new Point(x, 8);
+                item.Location = new Point(x, TabButton.Offset);
                 x += item.Width + 4;
             }
 
@@ -382,9 +381,9 @@ namespace DaldaRia
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Graphics part = e.Graphics;
-            part.SmoothingMode = SmoothingMode.AntiAlias;
-            Shell.PaintHeader(part, Icon.Account, Title, "", Width);
+            Graphics g = e.Graphics;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            Shell.PaintHeader(g, Icon.Account, Title, "", Width);
         }
     }
 

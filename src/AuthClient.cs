@@ -304,9 +304,8 @@ internal sealed class AuthClient : IDisposable {
     static AuthResult Parse(int httpStatus, byte[] raw, string expected, Action<Dictionary<string, object>, AuthResult> fill) {
         Dictionary<string, object> data;
         try {
-            var decoded = new global::System.Web.Script.Serialization.JavaScriptSerializer()
+            data = new global::System.Web.Script.Serialization.JavaScriptSerializer()
                 .DeserializeObject(new UTF8Encoding(false, true).GetString(raw)) as Dictionary<string, object>;
-            data = decoded;
         } catch (Exception) {
             return Unavailable();
         }

@@ -235,7 +235,7 @@ namespace DaldaRia {
 
             create.Click += (s, e) => Submit();
             back.Click += (s, e) => Flow.Back();
-            rules.LinkClicked += new Action(() => Program.OpenPage("https://portal.example"));
+            rules.LinkClicked += () => Program.OpenPage("https://portal.example");
         }
 
         public override string Illustration { get { return "etapa_criar_conta"; } }
@@ -278,7 +278,7 @@ namespace DaldaRia {
             back.Click += (s, e) => Flow.Back();
             // A completed code submits at once. The recovery step instead moves focus to the
             // password, because it still needs more input.
-            code.Completed += new Action(() => Submit());
+            code.Completed += () => Submit();
         }
 
         bool Device { get { return Flow.ChallengeReason == "device"; } }
@@ -336,7 +336,7 @@ namespace DaldaRia {
             send.Click += (s, e) => Submit();
             resend.Click += (s, e) => Flow.Resend();
             back.Click += (s, e) => Flow.Back();
-            code.Completed += new Action(() => password.Select());
+            code.Completed += () => password.Select();
         }
 
         /// <summary>

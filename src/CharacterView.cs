@@ -253,8 +253,8 @@ namespace DaldaRia
             LoadState state = State;
             if (name.Length > 0)
             {
-                Stage.Request(Outfit, 3);
-                bool lead; int looktype = LeadLooktype(out lead);
+                Stage.Request(Outfit, Zoom);
+                bool shiny; int looktype = LeadLooktype(out shiny);
                 if (looktype > 0) Stage.RequestCreature(looktype);
             }
 
@@ -327,7 +327,7 @@ namespace DaldaRia
             Reload.Location = new Point(Width - Pad - Reload.Width, (64 - Reload.Height) / 2);
             // Tabs follow the name, with 92 reserved for the online pill drawn 14 past the name.
             int left = NameLeft + NameWidth + (Online ? 92 : 0) + Pad;
-            foreach (TabButton button in tabs) { button.Location = new Point(left, 8); left += button.Width + 4; }
+            foreach (TabButton button in tabs) { button.Location = new Point(left, TabButton.Offset); left += button.Width + 4; }
             // Both pages share one rectangle; only one is visible at a time.
             summary.Bounds = pokemon.Bounds = new Rectangle(RightLeft, PanelTop, Width - RightLeft - Pad, PanelHeight);
             retry.Location = new Point(604, 226);
@@ -381,7 +381,7 @@ namespace DaldaRia
             Stage.Glow(graphics, new RectangleF(box.X + 8, box.Y + Pad, box.Width - 16, box.Height * 0.78f), Ui.Accent, Online ? 40 : 26);
             Stage.Platform(graphics, box, 1f);
 
-            bool lit; int looktype = LeadLooktype(out lit);
+            bool shiny; int looktype = LeadLooktype(out shiny);
             // A lead pushes the trainer to 40% of the box and takes 75%. With X 88 and width 168:
             // trainer 155.2, lead 214.
             float body = looktype > 0 ? box.X + box.Width * 0.40f : box.X + box.Width / 2f;
@@ -400,11 +400,11 @@ namespace DaldaRia
                 else
                 {
                     LastLead = true;
-                    if (lit) Icons.Draw(graphics, Icon.Sparkle, new RectangleF(placed.Right - 4, Math.Max(box.Y, placed.Y - 10), 14, 14), Ui.Accent);
+                    if (shiny) Icons.Draw(graphics, Icon.Sparkle, new RectangleF(placed.Right - 4, Math.Max(box.Y, placed.Y - 10), 14, 14), Ui.Accent);
                 }
             }
 
-            LastSilhouette = Stage.Figure(graphics, Outfit, 3, body, feet);
+            LastSilhouette = Stage.Figure(graphics, Outfit, Zoom, body, feet);
 
             CharacterDetail detail = Shown;
             CharacterInfo info = Info;

@@ -45,7 +45,7 @@ namespace DaldaRia
             name = MakeField("name", "Nome do personagem", false, 20);
             name.Placeholder = "Nome do personagem";
             name.Glyph = Icon.Account;
-            name.Size = new Size(420, 40);
+            name.Size = new Size(FormWidth, 40);
 
             foreach (Control item in new Control[] { male, female, name, create, cancel })
             {
@@ -191,11 +191,11 @@ namespace DaldaRia
             Font intro = Ui.Sans(14f);
             Font small = Ui.Sans(12.5f);
             Font body = Ui.Sans(13f);
-            Ui.DrawLines(graphics, Ui.Lines(Intro, intro, 420), intro, Ui.Body, Form, Content, 21);
+            Ui.DrawLines(graphics, Ui.Lines(Intro, intro, FormWidth), intro, Ui.Body, Form, Content, 21);
 
             Ui.Middle(graphics, "Nome do personagem", small, Ui.Soft, Form, 162);
             Ui.Middle(graphics, Rule, body, Ui.Muted, Form, 232);
-            PaintMessage(graphics, new Rectangle(Form, 254, 420, 36));
+            PaintMessage(graphics, new Rectangle(Form, 254, FormWidth, 36));
         }
     }
 }

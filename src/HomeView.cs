@@ -173,8 +173,8 @@ namespace DaldaRia {
                 cards[i].Set(list[i], list[i].Name == current.Selected);
                 // The full name is shown as a tooltip only when the card title is cut. It is
                 // updated only when it changes.
-                string faz = cards[i].TitleCut ? list[i].Name : "";
-                if ((tip.GetToolTip(cards[i]) ?? "") != faz) tip.SetToolTip(cards[i], faz);
+                string tooltip = cards[i].TitleCut ? list[i].Name : "";
+                if ((tip.GetToolTip(cards[i]) ?? "") != tooltip) tip.SetToolTip(cards[i], tooltip);
             }
 
             // A Limit of 0 means no limit. The create card joins the row only in Grid; the Empty
@@ -185,7 +185,7 @@ namespace DaldaRia {
             if (block == Block.Grid) row.AddRange(cards.Take(list.Count));
             if (more) row.Add(create);
             // This is a slot count (characters plus the optional create card), not a page count.
-            int pages = row.Count;
+            int slots = row.Count;
 
             string selected = current == null ? "" : current.Selected;
             int at = list.FindIndex(delegate(CharacterInfo item) { return item.Name == selected; });
@@ -199,7 +199,7 @@ namespace DaldaRia {
             revealed = selected;
             // page is the first visible slot and moves one slot at a time. Example: 9 slots allow
             // a page of at most 3. With 6 or fewer slots the result is negative and clamps to 0.
-            page = Math.Max(0, Math.Min(page, pages - PerRow));
+            page = Math.Max(0, Math.Min(page, slots - PerRow));
 
             foreach (CharacterCard it in cards.Concat(new[] { create })) {
                 // Cards outside row get index -1 and are hidden, including spare pre-built cards.
@@ -208,9 +208,9 @@ namespace DaldaRia {
                 if (on) it.Location = new Point(Pad + (index - page) * (CardSize.Width + Gap), CardTop);
                 it.Visible = on;
             }
-            previous.Visible = next.Visible = pages > PerRow;
+            previous.Visible = next.Visible = slots > PerRow;
             previous.Enabled = page > 0;
-            next.Enabled = page + PerRow < pages;
+            next.Enabled = page + PerRow < slots;
             first.Visible = block == Block.Empty;
             retry.Visible = block == Block.Failed;
             // Clears the flag once the flow is idle, so a later busy period not started by Reload
@@ -267,7 +267,7 @@ namespace DaldaRia {
             // Preference order: the chosen visible card, any visible card, then the first, retry
             // or create button, whichever is visible.
             Control target = cards.FirstOrDefault(delegate(CharacterCard card) { return card.Visible && card.Chosen; })
-                ?? (Control)cards.FirstOrDefault(delegate(CharacterCard card) { return card.Visible; }) ?? (first.Visible ? (Control)first : retry.Visible ? (Control)retry : create.Visible ? (Control)create : null);
+                ?? cards.FirstOrDefault(delegate(CharacterCard card) { return card.Visible; }) ?? (first.Visible ? (Control)first : retry.Visible ? (Control)retry : create.Visible ? (Control)create : null);
             if (target != null) target.Select();
         }
         public override bool TakesFocus { get { return block == Block.Grid || block == Block.Empty || block == Block.Failed; } }

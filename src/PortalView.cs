@@ -95,9 +95,7 @@ namespace DaldaRia
         {
             get
             {
-                Rectangle slot = CardBounds;
-                // The width 428 matches CardBounds.Width.
-                return new Rectangle(slot.X - Left, CardBounds.Y - Top, 428, CardBounds.Height);
+                return new Rectangle(CardBounds.X - Left, CardBounds.Y - Top, CardBounds.Width, CardBounds.Height);
             }
         }
 
@@ -105,10 +103,9 @@ namespace DaldaRia
         {
             get
             {
-                Rectangle slot = CardBounds;
                 // Measured 3 px in from each side (428 - 6 = 422), from Radius below the top down
                 // to 16 px above the bottom (560 - 32 = 528).
-                return new Rectangle(slot.X + 3, slot.Y + Radius, 422, CardBounds.Height - 32);
+                return new Rectangle(CardBounds.X + 3, CardBounds.Y + Radius, 422, CardBounds.Height - 32);
             }
         }
 
@@ -234,14 +231,14 @@ namespace DaldaRia
             Font kicker = Ui.Mono(12);
             Font title = Ui.Display(42);
             Font line = Ui.Sans(15);
-            Font method = Ui.Sans(11.5f);
+            Font credit = Ui.Sans(11.5f);
             const int left = 48;
 
             // Rodapé da esquerda de baixo para cima.
             int baseline = Height - 40;
             if (!art)
             {
-                Ui.Baseline(g, Credit, method, Ui.Muted, left, baseline);
+                Ui.Baseline(g, Credit, credit, Ui.Muted, left, baseline);
                 baseline -= 24;
             }
             Ui.Baseline(g, Tagline, line, Ui.Body, left, baseline);
@@ -275,20 +272,20 @@ namespace DaldaRia
                 }
             }
             // The card fill hides the shadow layers under the card itself.
-            Ui.Fill(g, card, 16, BackColor);
-            Ui.Frame(g, card, 16, Ui.Border);
+            Ui.Fill(g, card, Radius, BackColor);
+            Ui.Frame(g, card, Radius, Ui.Border);
 
             // Brilho na cor de acento ao longo da borda de cima.
-            RectangleF corner = new RectangleF(card.X + Radius, card.Y, card.Width - Radius * 2, 1);
+            RectangleF edge = new RectangleF(card.X + Radius, card.Y, card.Width - Radius * 2, 1);
             using (LinearGradientBrush glint = new LinearGradientBrush(
-                new RectangleF(corner.X - 1, corner.Y - 1, corner.Width + 2, 3), Color.Black, Color.Black, 0f))
+                new RectangleF(edge.X - 1, edge.Y - 1, edge.Width + 2, 3), Color.Black, Color.Black, 0f))
             {
                 glint.InterpolationColors = new ColorBlend
                 {
                     Colors = new[] { Color.FromArgb(0, Ui.Accent), Color.FromArgb(150, Ui.Accent), Color.FromArgb(0, Ui.Accent) },
                     Positions = new[] { 0f, 0.5f, 1f }
                 };
-                g.FillRectangle(glint, corner);
+                g.FillRectangle(glint, edge);
             }
         }
 

@@ -189,7 +189,7 @@ namespace DaldaRia
             int length = PasswordStrength.Length(next);
             // The limits are inclusive, measured by PasswordStrength.Length rather than
             // string.Length.
-            if (length < 8 || length > 64) return Refuse(Password, "password", "A nova senha precisa ter de 8 a 64 caracteres.");
+            if (length < PasswordStrength.Minimum || length > PasswordStrength.Maximum) return Refuse(Password, "password", "A nova senha precisa ter de 8 a 64 caracteres.");
             if (next != repeat) return Refuse(Password, "password2", "As senhas não são iguais.");
             return true;
         }

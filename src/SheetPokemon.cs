@@ -64,16 +64,16 @@ namespace DaldaRia
             {
                 // Copied so each handler keeps its own index rather than the last loop value.
                 int index = i;
-                filters[i].Click += (param0, param1) => { filter = index; Refill(); };
+                filters[i].Click += (s, e) => { filter = index; Refill(); };
             }
 
             for (int i = 0; i < orders.Length; i++)
             {
                 int index = i;
-                orders[i].Click += (param0, param1) => { order = index; Refill(); };
+                orders[i].Click += (s, e) => { order = index; Refill(); };
             }
 
-            retry.Click += (param0, param1) => Retry();
+            retry.Click += (s, e) => Retry();
             grid.Chosen += () => Invalidate(DetailBox);
             spin = new Ticker(this, () => Invalidate());
             new SpriteRepaint(this, () => Invalidate(DetailBox));
@@ -317,7 +317,7 @@ namespace DaldaRia
                     // px gaps.
                     for (int i = 0; i < 8; i++)
                     {
-                        var rect = new RectangleF((i % 4) * (tileWidth + 8), 88 + (i / 4) * (tileHeight + 8), tileWidth, tileHeight);
+                        var rect = new RectangleF((i % PokemonGrid.Columns) * (tileWidth + PokemonGrid.Gap), 88 + (i / PokemonGrid.Columns) * (tileHeight + PokemonGrid.Gap), tileWidth, tileHeight);
                         Ui.Fill(g, rect, 10, Ui.Raised);
                     }
                 }
