@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Package = System.Collections.Generic.Dictionary<string, object>;
 
 namespace DaldaRia
 {

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Ico = System.Drawing.Icon;
 
 namespace DaldaRia {
     internal sealed class SummaryCard : Clickable {
