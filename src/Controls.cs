@@ -112,8 +112,8 @@ namespace DaldaRia
             Font mono = Ui.Mono(13.0f);
             Font detail = DetailFont;
             string number = percent + "%";
-            // This is a baseline: the headline is centred on y = 10, and the
-            // percentage shares its baseline. The detail line is centred on y = 35.
+            // The headline is centred on y = 10, and the percentage shares its baseline. The detail
+            // line is centred on y = 35.
             int baseline = 10 - Ui.Cell(head) / 2 + Ui.Ascent(head);
             int used = Ui.Measure(number, mono);
             Ui.Draw(g, headline, head, Ui.Text,
